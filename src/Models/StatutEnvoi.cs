@@ -8,6 +8,7 @@ namespace ControleTechniqueSMS.Models
         EnAttente,
         Envoye,
         Echec,
-        Annule
+        Annule,
+        Programme
     }
 }

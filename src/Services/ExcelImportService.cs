@@ -5,7 +5,7 @@ using System.Globalization;
 using System.IO;
 using System.Text;
 using ControleTechniqueSMS.Models;
-using Excel;
+using ExcelDataReader;
 using NPOI.HSSF.UserModel;
 using NPOI.SS.UserModel;
 using NPOI.XSSF.UserModel;

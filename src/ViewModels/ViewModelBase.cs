@@ -1,5 +1,6 @@
 using System;
 using System.ComponentModel;
+using System.Runtime.CompilerServices;
 using System.Windows.Input;
 
 namespace ControleTechniqueSMS.ViewModels
@@ -28,7 +29,7 @@ namespace ControleTechniqueSMS.ViewModels
         /// <summary>
         /// Définit la valeur d'un champ et notifie automatiquement l'interface si la valeur a changé.
         /// </summary>
-        protected bool DefinirPropriete<T>(ref T champ, T valeur, string nomPropriete)
+        protected bool DefinirPropriete<T>(ref T champ, T valeur, [CallerMemberName] string nomPropriete = null)
         {
             // Uses object.Equals, so for reference types without an override only the same
             // instance counts as unchanged.
