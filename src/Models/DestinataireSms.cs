@@ -60,7 +60,8 @@ namespace ControleTechniqueSMS.Models
         public bool EstDoublon
         {
             get { return _estDoublon; }
-            set { _estDoublon = value; OnPropertyChanged("EstDoublon"); }
+            // TexteDoublon is built from this flag, so it is notified as well.
+            set { _estDoublon = value; OnPropertyChanged("EstDoublon"); OnPropertyChanged("TexteDoublon"); }
         }
 
         public int NombreDoublons

@@ -84,9 +84,9 @@ namespace ControleTechniqueSMS.Services
 
             // Lecteur principal ExcelDataReader, repli sur NPOI si le résultat est moins riche.
             ImportResult resultatPrincipal = ImporterAvecExcelDataReader(cheminFichier, estXlsx);
-            // For .xlsx, or when the primary reader failed, NPOI is never tried, so a failed .xls
-            // import returns that error as is.
-            if (estXlsx || !resultatPrincipal.ReussiSansErreur)
+            // For .xlsx NPOI is never tried; every .xls is read by NPOI too, so one that the
+            // primary reader fails on, such as a renamed .xlsx, still imports.
+            if (estXlsx)
             {
                 return resultatPrincipal;
             }

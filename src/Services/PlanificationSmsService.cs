@@ -152,6 +152,8 @@ namespace ControleTechniqueSMS.Services
                 List<PlanificationSms> planifications = ChargerInterne();
                 planifications.RemoveAll(p => ids.Contains(p.Id));
                 EnregistrerInterne(planifications);
+                // Their "Planifié" history entries go too, so the status check stops polling them.
+                _historiqueService.SupprimerPlanifications(ids);
             }
 
             // Raised outside the lock so handlers that call back into this service do not run

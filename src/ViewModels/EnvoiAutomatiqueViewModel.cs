@@ -292,6 +292,7 @@ namespace ControleTechniqueSMS.ViewModels
                     ResultatEnvoiSms resultat = _zenbetoSmsService.Programmer(parametres.ZenbetoApiKey, sms.NumeroInternational, sms.Message, parametres.SmsType, sms.DatePlanifiee);
                     if (resultat.Succes)
                     {
+                        sms.Statut = StatutEnvoi.Programme;
                         sms.ZenbetoMessageId = resultat.MessageId;
                         sms.MessageErreur = string.Empty;
                         programmes++;

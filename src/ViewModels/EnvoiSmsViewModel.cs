@@ -129,9 +129,8 @@ namespace ControleTechniqueSMS.ViewModels
 
         private void ConfirmerEtLancerEnvoi()
         {
-            // This counts only rows in EnAttente, but LancerEnvoi also resends rows marked Echec,
-            // so the number shown can be lower than the number sent.
-            int nombre = Destinataires.Count(d => d.Statut == StatutEnvoi.EnAttente);
+            // Counts the rows that LancerEnvoi sends: every row not yet Envoye, failed ones too.
+            int nombre = Destinataires.Count(d => d.Statut != StatutEnvoi.Envoye);
             var result = System.Windows.MessageBox.Show(
                 string.Format("Vous êtes sur le point d'envoyer '{0}' SMS maintenant. Êtes-vous sûr de vouloir continuer ?", nombre),
                 "Confirmation d'envoi instantanée",

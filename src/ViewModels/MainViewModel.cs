@@ -356,7 +356,7 @@ namespace ControleTechniqueSMS.ViewModels
         {
             try
             {
-                System.Diagnostics.Process.Start("https://editeur.example/logiciel/controle/update/");
+                System.Diagnostics.Process.Start(VersionService.UrlMiseAJour);
             }
             catch
             {
