@@ -15,7 +15,7 @@ namespace ControleTechniqueSMS.Tests
     {
         private static readonly string DossierTemporaire = Path.Combine(Path.GetTempPath(), "ControleTechniqueSMS.Tests." + Guid.NewGuid().ToString("N"));
 
-        public static string Preparer()
+        public static void Preparer()
         {
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", DossierTemporaire);
             string dossierApp = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "ControleTechniqueSMS");
@@ -23,7 +23,6 @@ namespace ControleTechniqueSMS.Tests
             {
                 Directory.Delete(dossierApp, true);
             }
-            return dossierApp;
         }
     }
 }
