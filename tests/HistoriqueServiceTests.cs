@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using ControleTechniqueSMS.Models;
 using ControleTechniqueSMS.Services;
@@ -66,6 +67,20 @@ namespace ControleTechniqueSMS.Tests
             Assert.Equal("Échec", toutes[1].Statut);
             Assert.Equal("Échec signalé par Zenbeto.", toutes[1].MessageErreur);
             Assert.Equal("42", toutes[1].ZenbetoMessageId);
+        }
+
+        [Fact]
+        public void AjouterEntrees_NEcrasePasUnFichierIllisible()
+        {
+            string fichier = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "ControleTechniqueSMS", "historique.xml");
+            Directory.CreateDirectory(Path.GetDirectoryName(fichier));
+            File.WriteAllText(fichier, "<Historique><HistoriqueEntry><Numero>2135501");
+
+            Assert.Throws<InvalidOperationException>(() => _service.AjouterEntrees(new List<HistoriqueEntry> { Entree(new DateTime(2026, 3, 4), "213550123456", "12345-116-16", "BENALI Karim") }));
+            Assert.Throws<InvalidOperationException>(() => _service.MettreAJourPlanification("a", "Envoyé", string.Empty, "42"));
+            Assert.Equal("<Historique><HistoriqueEntry><Numero>2135501", File.ReadAllText(fichier));
+            // The history page still opens, empty.
+            Assert.Empty(_service.Charger());
         }
     }
 }

@@ -56,6 +56,15 @@ namespace ControleTechniqueSMS.Tests
 
             Assert.True(vm.TenterConnexion("Secret-1"));
             Assert.Equal(string.Empty, vm.MessageErreur);
+
+            // The password is stored salted, not as its bare SHA256; a SHA256 saved before still
+            // signs in.
+            Assert.NotEqual(AuthService.Hacher("Secret-1"), _settingsService.Charger().MotDePasseHash);
+            AppSettings settings = _settingsService.Charger();
+            settings.MotDePasseHash = AuthService.Hacher("Ancien-1");
+            _settingsService.Enregistrer(settings);
+            Assert.True(Connecter("Gerant", "Ancien-1"));
+            Assert.False(Connecter("Gerant", "Secret-1"));
         }
 
         [Fact]

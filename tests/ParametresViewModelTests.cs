@@ -53,6 +53,11 @@ namespace ControleTechniqueSMS.Tests
             Assert.Equal("Veuillez saisir une heure valide (exemple : 10:00).", relu.MessageStatut);
             Assert.Equal("cle-api", _settingsService.Charger().ZenbetoApiKey);
             Assert.Equal("33", _settingsService.Charger().IndicatifPays);
+
+            // An hour alone is that hour of the day.
+            relu.HeureEnvoiAutomatique = "7";
+            relu.EnregistrerAvecCleApi("cle-api");
+            Assert.Equal("07:00", _settingsService.Charger().HeureEnvoiAutomatique);
         }
 
         [Fact]

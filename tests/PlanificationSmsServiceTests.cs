@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Threading;
 using ControleTechniqueSMS.Models;
@@ -82,6 +83,22 @@ namespace ControleTechniqueSMS.Tests
             Assert.Single(_historiqueService.Charger());
 
             _service.ViderTout();
+            Assert.Empty(_service.Charger());
+        }
+
+        [Fact]
+        public void Ajouter_NEcrasePasUneFileIllisible()
+        {
+            string fichier = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "ControleTechniqueSMS", "planifications.xml");
+            Directory.CreateDirectory(Path.GetDirectoryName(fichier));
+            File.WriteAllText(fichier, "<Planifications><PlanificationSms><Id>a1");
+            PlanificationSms sms = new PlanificationSms();
+            sms.NumeroInternational = "213550123456";
+            sms.Id = "a1";
+
+            Assert.Throws<InvalidOperationException>(() => _service.Ajouter(new List<PlanificationSms> { sms }));
+            Assert.Throws<InvalidOperationException>(() => _service.Supprimer(new List<PlanificationSms> { sms }));
+            Assert.Equal("<Planifications><PlanificationSms><Id>a1", File.ReadAllText(fichier));
             Assert.Empty(_service.Charger());
         }
 

@@ -22,6 +22,12 @@ namespace ControleTechniqueSMS.Tests
         }
 
         [Fact]
+        public void ExtraireChamp_DesechappeChaqueSequenceUneFois()
+        {
+            Assert.Equal("C:\\new\\table \"a\"\nb", JsonHelper.ExtraireChamp("{\"message\":\"C:\\\\new\\\\table \\\"a\\\"\\nb\"}", "message"));
+        }
+
+        [Fact]
         public void Appliquer_RemplitLesEmplacements()
         {
             Assert.Equal("Bonjour Karim, 12345-116-16 expire le 20/06/2027. Karim",

@@ -176,8 +176,14 @@ namespace ControleTechniqueSMS.Services
                 // Un WebException porteur d'une reponse (ex: 404, 503) signifie
                 // tout de meme qu'internet est disponible - seul un echec reseau
                 // effectif (DNS, timeout, connexion refusee) doit invalider la
-                // connexion.
-                return ex.Response != null;
+                // connexion. La reponse d'erreur est fermee pour liberer sa connexion.
+                if (ex.Response != null)
+                {
+                    ex.Response.Close();
+                    return true;
+                }
+
+                return false;
             }
             catch (Exception)
             {

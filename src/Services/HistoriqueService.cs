@@ -15,6 +15,9 @@ namespace ControleTechniqueSMS.Services
     {
         private readonly string _dossierApp;
         private readonly string _cheminFichier;
+        // Built once: each serializer made with a custom root generates an assembly that is never
+        // unloaded.
+        private static readonly XmlSerializer SerialiseurHistorique = new XmlSerializer(typeof(List<HistoriqueEntry>), new XmlRootAttribute("Historique"));
         
         public HistoriqueService()
         {
@@ -25,7 +28,7 @@ namespace ControleTechniqueSMS.Services
             _cheminFichier = Path.Combine(_dossierApp, "historique.xml");
         }
         
-        public List<HistoriqueEntry> Charger()
+        public List<HistoriqueEntry> Charger(bool pourModification = false)
         {
             if (!File.Exists(_cheminFichier))
                 return new List<HistoriqueEntry>();
@@ -34,7 +37,7 @@ namespace ControleTechniqueSMS.Services
             {
                 // The root name "Historique" must match the one in Enregistrer, or files written
                 // there will not load here.
-                var serializer = new XmlSerializer(typeof(List<HistoriqueEntry>), new XmlRootAttribute("Historique"));
+                var serializer = SerialiseurHistorique;
                 using (var fs = new FileStream(_cheminFichier, FileMode.Open, FileAccess.Read))
                 {
                     var resultat = (List<HistoriqueEntry>)serializer.Deserialize(fs);
@@ -43,13 +46,17 @@ namespace ControleTechniqueSMS.Services
             }
             catch
             {
+                // A file that exists but can't be read is not an empty history: saving a change
+                // would overwrite it, so the change fails instead.
+                if (pourModification)
+                    throw;
                 return new List<HistoriqueEntry>();
             }
         }
         
         public void AjouterEntrees(IEnumerable<HistoriqueEntry> nouvellesEntrees)
         {
-            var toutes = Charger();
+            var toutes = Charger(true);
             toutes.AddRange(nouvellesEntrees);
             Enregistrer(toutes);
         }
@@ -59,7 +66,7 @@ namespace ControleTechniqueSMS.Services
             if (string.IsNullOrEmpty(planificationId))
                 return;
             
-            var toutes = Charger();
+            var toutes = Charger(true);
             // If several entries share a schedule id, only the most recent in file order is
             // updated.
             var entree = toutes.LastOrDefault(e => e.PlanificationId == planificationId);
@@ -78,7 +85,7 @@ namespace ControleTechniqueSMS.Services
             if (ids.Count == 0)
                 return;
             
-            var toutes = Charger();
+            var toutes = Charger(true);
             // Only entries still marked "Planifié" are removed; entries already sent or failed
             // keep their history even when their id is listed.
             toutes.RemoveAll(e => ids.Contains(e.PlanificationId) && e.Statut == "Planifié");
@@ -90,7 +97,7 @@ namespace ControleTechniqueSMS.Services
             if (!Directory.Exists(_dossierApp))
                 Directory.CreateDirectory(_dossierApp);
             
-            var serializer = new XmlSerializer(typeof(List<HistoriqueEntry>), new XmlRootAttribute("Historique"));
+            var serializer = SerialiseurHistorique;
             // FileMode.Create truncates the existing file, so a failure during serialization can
             // leave a partial file that Charger then reads as empty.
             using (var fs = new FileStream(_cheminFichier, FileMode.Create, FileAccess.Write))

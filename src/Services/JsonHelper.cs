@@ -115,12 +115,9 @@ namespace ControleTechniqueSMS.Services
 
         private static string Desechapper(string valeur)
         {
-            return valeur
-                .Replace("\\\"", "\"")
-                .Replace("\\n", "\n")
-                .Replace("\\r", "\r")
-                .Replace("\\t", "\t")
-                .Replace("\\\\", "\\");
+            // One pass, so the character after an escaped backslash is never read as an escape.
+            return Regex.Replace(valeur, "\\\\([\"\\\\nrt])", m =>
+                m.Groups[1].Value == "n" ? "\n" : m.Groups[1].Value == "r" ? "\r" : m.Groups[1].Value == "t" ? "\t" : m.Groups[1].Value);
         }
     }
 }

@@ -30,6 +30,11 @@ namespace ControleTechniqueSMS.Services
         private readonly HistoriqueService _historiqueService;
         private readonly ZenbetoSmsService _zenbetoSmsService;
         private Timer _minuteur;
+        /// <summary>
+        /// Built once: each serializer made with a custom root generates an assembly that is never
+        /// unloaded.
+        /// </summary>
+        private static readonly XmlSerializer SerialiseurPlanifications = new XmlSerializer(typeof(List<PlanificationSms>), new XmlRootAttribute("Planifications"));
 
         public event EventHandler PlanificationsModifiees;
 
@@ -79,7 +84,7 @@ namespace ControleTechniqueSMS.Services
         {
             lock (_verrou)
             {
-                List<PlanificationSms> planifications = ChargerInterne();
+                List<PlanificationSms> planifications = ChargerInterne(true);
                 int ajoutes = 0;
 
                 foreach (PlanificationSms nouvelle in nouvellesPlanifications)
@@ -122,8 +127,7 @@ namespace ControleTechniqueSMS.Services
                     ajoutes++;
                 }
 
-                // Saved even when nothing was added, so a corrupt or unreadable file is
-                // overwritten with the current (possibly empty) list.
+                // Saved even when nothing was added.
                 EnregistrerInterne(planifications);
 
                 if (ajoutes > 0)
@@ -149,7 +153,7 @@ namespace ControleTechniqueSMS.Services
 
             lock (_verrou)
             {
-                List<PlanificationSms> planifications = ChargerInterne();
+                List<PlanificationSms> planifications = ChargerInterne(true);
                 planifications.RemoveAll(p => ids.Contains(p.Id));
                 EnregistrerInterne(planifications);
                 // Their "Planifié" history entries go too, so the status check stops polling them.
@@ -263,7 +267,7 @@ namespace ControleTechniqueSMS.Services
             }
         }
 
-        private List<PlanificationSms> ChargerInterne()
+        private List<PlanificationSms> ChargerInterne(bool pourModification = false)
         {
             // A missing file is an empty queue, not an error.
             if (!File.Exists(_cheminFichier))
@@ -273,7 +277,7 @@ namespace ControleTechniqueSMS.Services
 
             try
             {
-                var serializer = new XmlSerializer(typeof(List<PlanificationSms>), new XmlRootAttribute("Planifications"));
+                var serializer = SerialiseurPlanifications;
                 using (FileStream flux = new FileStream(_cheminFichier, FileMode.Open, FileAccess.Read))
                 {
                     return (List<PlanificationSms>)serializer.Deserialize(flux) ?? new List<PlanificationSms>();
@@ -281,6 +285,13 @@ namespace ControleTechniqueSMS.Services
             }
             catch
             {
+                // A file that exists but can't be read is not an empty queue: saving a change
+                // would overwrite it, so the change fails instead.
+                if (pourModification)
+                {
+                    throw;
+                }
+
                 return new List<PlanificationSms>();
             }
         }
@@ -292,7 +303,7 @@ namespace ControleTechniqueSMS.Services
                 Directory.CreateDirectory(_dossierApp);
             }
 
-            var serializer = new XmlSerializer(typeof(List<PlanificationSms>), new XmlRootAttribute("Planifications"));
+            var serializer = SerialiseurPlanifications;
             // FileMode.Create truncates first; a failure while serializing can leave a partial
             // file, which the next load reads as empty.
             using (FileStream flux = new FileStream(_cheminFichier, FileMode.Create, FileAccess.Write))

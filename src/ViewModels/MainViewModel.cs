@@ -217,9 +217,11 @@ namespace ControleTechniqueSMS.ViewModels
 
                     _heureServeurInitiale = heure.Value;
                     _chronometreHeureServeur = System.Diagnostics.Stopwatch.StartNew();
+                    // Asked first, so the refresh below sees the check as done and doesn't queue it
+                    // a second time.
+                    DemanderVerificationRappel(heure.Value);
                     ActualiserTexteHeureServeur();
                     _minuteurAffichageHeure.Start();
-                    DemanderVerificationRappel(heure.Value);
                 }));
             }
             finally

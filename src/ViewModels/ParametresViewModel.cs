@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.Globalization;
 using ControleTechniqueSMS.Models;
 using ControleTechniqueSMS.Services;
 
@@ -408,9 +409,12 @@ namespace ControleTechniqueSMS.ViewModels
             settings.JoursRappelProgrammation = JoursRappelProgrammation;
             settings.RappelProgrammationParSms = RappelProgrammationParSms;
             TimeSpan heure;
+            int heureSeule;
+            // A bare number is an hour of the day ("10" is 10:00); TimeSpan alone reads it as days.
+            string saisieHeure = int.TryParse((HeureEnvoiAutomatique ?? string.Empty).Trim(), NumberStyles.None, CultureInfo.InvariantCulture, out heureSeule) ? heureSeule + ":00" : HeureEnvoiAutomatique;
             // If the time is invalid, nothing is saved, including the fields already copied into
             // settings above.
-            if (!TimeSpan.TryParse(HeureEnvoiAutomatique, out heure))
+            if (!TimeSpan.TryParse(saisieHeure, out heure))
             {
                 MessageStatut = "Veuillez saisir une heure valide (exemple : 10:00).";
                 return;
