@@ -40,8 +40,8 @@ namespace ControleTechniqueSMS.Services
     public class ExcelImportService
     {
         /// <summary>
-        /// These constants repeat the default layout in ColonnesProchainControle, which is what the
-        /// readers actually use.
+        /// Default column layout of the export, used by ColonnesProchainControle when no header row
+        /// is found.
         /// </summary>
         private const int ColDateEcheance = 0;
         private const int ColImmatriculation = 2;
@@ -53,7 +53,7 @@ namespace ControleTechniqueSMS.Services
 
         /// <summary>Colonnes par défaut si l'en-tête n'est pas trouvé.</summary>
         private static readonly ColonnesImport ColonnesProchainControle =
-            new ColonnesImport(dateEcheance: 0, immatriculation: 2, nom: 6, telFixe: 7, telMobile: 8);
+            new ColonnesImport(dateEcheance: ColDateEcheance, immatriculation: ColImmatriculation, nom: ColNom, telFixe: ColTelFixe, telMobile: ColTelMobile);
 
         private sealed class ColonnesImport
         {

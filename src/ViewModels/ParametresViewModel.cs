@@ -92,7 +92,7 @@ namespace ControleTechniqueSMS.ViewModels
         {
             // Unicode allows 70 characters for one SMS or 134 for two; plain text allows 160 or
             // 306.
-            get { return SmsTypeUnicode ? (LimiterAUnSms ? 70 : 134) : (LimiterAUnSms ? 160 : 306); }
+            get { return SmsTypeUnicode ? (LimiterAUnSms ? MessageTemplateService.LongueurMaximumSmsUnicode : MessageTemplateService.LongueurMaximumDeuxSmsUnicode) : (LimiterAUnSms ? MessageTemplateService.LongueurMaximumSms : MessageTemplateService.LongueurMaximumDeuxSms); }
         }
 
         /// <summary>Limite à un seul SMS : 70 / 160 caractères ; désactivée, 134 / 306 caractères (2 SMS).</summary>
