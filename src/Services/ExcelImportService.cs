@@ -96,10 +96,10 @@ namespace ControleTechniqueSMS.Services
                 ImportResult resultatNpoi = ImporterAvecNpoi(cheminFichier);
                 // Rows read are counted as kept plus ignored, so a reader that sees more physical
                 // rows wins even if it keeps fewer.
-                int lignesLues1 = resultatPrincipal.Lignes.Count + resultatPrincipal.LignesIgnorees;
-                int lignesLues2 = resultatNpoi.Lignes.Count + resultatNpoi.LignesIgnorees;
+                int lignesLuesPrincipal = resultatPrincipal.Lignes.Count + resultatPrincipal.LignesIgnorees;
+                int lignesLuesNpoi = resultatNpoi.Lignes.Count + resultatNpoi.LignesIgnorees;
                 // On a tie NPOI is chosen, e.g. 50 rows each way returns the NPOI result.
-                if (resultatNpoi.ReussiSansErreur && lignesLues2 >= lignesLues1)
+                if (resultatNpoi.ReussiSansErreur && lignesLuesNpoi >= lignesLuesPrincipal)
                 {
                     return resultatNpoi;
                 }

@@ -171,10 +171,10 @@ namespace ControleTechniqueSMS.ViewModels
             foreach (var ligne in resultat.Lignes)
             {
                 string msg = MessageTemplateService.Appliquer(settings.TemplateMessage, ligne.DateEcheance, ligne.Immatriculation, ligne.NomProprietaire, string.Equals(settings.SmsType, "unicode", StringComparison.OrdinalIgnoreCase), settings.LimiterAUnSms);
-                int a = AjouterNumero(nouvelles, ligne.TelephoneFixe, settings.IndicatifPays, msg, ligne);
-                a += AjouterNumero(nouvelles, ligne.TelephoneMobile, settings.IndicatifPays, msg, ligne);
-                nbSms += a;
-                if (a > 0) nbVeh++;
+                int ajoutes = AjouterNumero(nouvelles, ligne.TelephoneFixe, settings.IndicatifPays, msg, ligne);
+                ajoutes += AjouterNumero(nouvelles, ligne.TelephoneMobile, settings.IndicatifPays, msg, ligne);
+                nbSms += ajoutes;
+                if (ajoutes > 0) nbVeh++;
             }
 
             // Imported rows are appended to the current list rather than replacing it, so an
@@ -321,9 +321,9 @@ namespace ControleTechniqueSMS.ViewModels
                         // so RunWorkerCompleted still runs normally.
                         return;
                     }
-                    DateTime datePuRappel = maintenant.Value.AddDays(parametres.JoursRappelProgrammation);
-                    ResultatEnvoiSms rappel = _zenbetoSmsService.Programmer(parametres.ZenbetoApiKey, numeroRappel, "Rappel d'Zenbeto : pensez a programmer vos SMS automatiques.", "plain", datePuRappel);
-                    resultatRappelSms = rappel.Succes ? string.Format("Rappel SMS programmé pour le {0:dd/MM/yyyy HH:mm}.", datePuRappel) : "Rappel SMS non programmé : " + rappel.MessageErreur;
+                    DateTime dateRappel = maintenant.Value.AddDays(parametres.JoursRappelProgrammation);
+                    ResultatEnvoiSms rappel = _zenbetoSmsService.Programmer(parametres.ZenbetoApiKey, numeroRappel, "Rappel d'Zenbeto : pensez a programmer vos SMS automatiques.", "plain", dateRappel);
+                    resultatRappelSms = rappel.Succes ? string.Format("Rappel SMS programmé pour le {0:dd/MM/yyyy HH:mm}.", dateRappel) : "Rappel SMS non programmé : " + rappel.MessageErreur;
                 }
             };
             // Runs on the UI thread, so property notifications for the row and the progress bar
@@ -393,8 +393,8 @@ namespace ControleTechniqueSMS.ViewModels
             var aSupprimer = Planifications.Where(p => p.EstSelectionne).ToList();
             // Only rows that already have a schedule date are deleted through the service.
             // Unscheduled rows are only removed from the view.
-            var aSupprimerVisuellement = aSupprimer.Where(p => p.DatePlanifiee != DateTime.MinValue).ToList();
-            _planificationService.Supprimer(aSupprimerVisuellement);
+            var aSupprimerDeLaFile = aSupprimer.Where(p => p.DatePlanifiee != DateTime.MinValue).ToList();
+            _planificationService.Supprimer(aSupprimerDeLaFile);
             foreach (var p in aSupprimer) Planifications.Remove(p);
             DetecterDoublons();
             NumeroterPlanifications();
@@ -404,8 +404,8 @@ namespace ControleTechniqueSMS.ViewModels
         private void SupprimerDoublons()
         {
             var aSupprimer = Planifications.Where(p => p.EstDoublon).ToList();
-            var aSupprimerVisuellement = aSupprimer.Where(p => p.DatePlanifiee != DateTime.MinValue).ToList();
-            _planificationService.Supprimer(aSupprimerVisuellement);
+            var aSupprimerDeLaFile = aSupprimer.Where(p => p.DatePlanifiee != DateTime.MinValue).ToList();
+            _planificationService.Supprimer(aSupprimerDeLaFile);
             foreach (var p in aSupprimer) Planifications.Remove(p);
             DetecterDoublons();
             NumeroterPlanifications();

@@ -66,11 +66,11 @@ namespace ControleTechniqueSMS.ViewModels
             set { DefinirPropriete(ref _infoImport, value); }
         }
 
-        private string _statutEnvoi;
+        private string _statutEnvoiTexte;
         public string StatutEnvoiTexte
         {
-            get { return _statutEnvoi; }
-            set { DefinirPropriete(ref _statutEnvoi, value); }
+            get { return _statutEnvoiTexte; }
+            set { DefinirPropriete(ref _statutEnvoiTexte, value); }
         }
 
         private string _erreurGenerale;
@@ -208,14 +208,14 @@ namespace ControleTechniqueSMS.ViewModels
                 return;
             }
 
-            var brutsRaw = NumerosManuelsTexte.Split(new[] { "\r\n", "\n", ",", ";" }, StringSplitOptions.RemoveEmptyEntries);
+            var numerosBruts = NumerosManuelsTexte.Split(new[] { "\r\n", "\n", ",", ";" }, StringSplitOptions.RemoveEmptyEntries);
             int ignores = 0;
 
-            foreach (var bruts in brutsRaw)
+            foreach (var numeroBrut in numerosBruts)
             {
                 // Normaliser returning null means the number is rejected. The rejected entry is
                 // counted as ignored and is not added.
-                var international = PhoneNumberHelper.Normaliser(bruts, parametres.IndicatifPays);
+                var international = PhoneNumberHelper.Normaliser(numeroBrut, parametres.IndicatifPays);
                 if (international == null)
                 {
                     ignores++;
@@ -224,7 +224,7 @@ namespace ControleTechniqueSMS.ViewModels
 
                 var destinataire = new DestinataireSms
                 {
-                    NumeroBrut = bruts.Trim(),
+                    NumeroBrut = numeroBrut.Trim(),
                     NumeroInternational = international,
                     Message = MessageManuel ?? string.Empty
                 };
@@ -232,11 +232,11 @@ namespace ControleTechniqueSMS.ViewModels
                 Destinataires.Add(destinataire);
             }
 
-            // brutsRaw.Length minus ignores equals the number of rows added, because each accepted
-            // entry adds exactly one row.
+            // numerosBruts.Length minus ignores equals the number of rows added, because each
+            // accepted entry adds exactly one row.
             InfoImport = string.Format(
                 "{0} numero(s) ajoute(s) a la liste.{1}",
-                brutsRaw.Length - ignores,
+                numerosBruts.Length - ignores,
                 ignores > 0 ? " " + ignores + " numero(s) invalide(s) ignore(s)." : string.Empty);
 
             // The input box is cleared only after a successful parse. An empty input keeps its
@@ -302,9 +302,9 @@ namespace ControleTechniqueSMS.ViewModels
                 // normalised. One vehicle can add two recipients, one for the landline and one for
                 // the mobile.
                 bool aAtteint = false;
-                foreach (var bruts in numeros)
+                foreach (var numeroBrut in numeros)
                 {
-                    var international = PhoneNumberHelper.Normaliser(bruts, parametres.IndicatifPays);
+                    var international = PhoneNumberHelper.Normaliser(numeroBrut, parametres.IndicatifPays);
                     if (international == null)
                     {
                         continue;
@@ -312,7 +312,7 @@ namespace ControleTechniqueSMS.ViewModels
 
                     nouveaux.Add(new DestinataireSms
                     {
-                        NumeroBrut = bruts,
+                        NumeroBrut = numeroBrut,
                         NumeroInternational = international,
                         Message = message,
                         Immatriculation = vehicule.Immatriculation,
