@@ -35,12 +35,9 @@ namespace ControleTechniqueSMS.Services
             
             try
             {
-                // The root name "Historique" must match the one in Enregistrer, or files written
-                // there will not load here.
-                var serializer = SerialiseurHistorique;
                 using (var fs = new FileStream(_cheminFichier, FileMode.Open, FileAccess.Read))
                 {
-                    var resultat = (List<HistoriqueEntry>)serializer.Deserialize(fs);
+                    var resultat = (List<HistoriqueEntry>)SerialiseurHistorique.Deserialize(fs);
                     return resultat ?? new List<HistoriqueEntry>();
                 }
             }
@@ -97,12 +94,11 @@ namespace ControleTechniqueSMS.Services
             if (!Directory.Exists(_dossierApp))
                 Directory.CreateDirectory(_dossierApp);
             
-            var serializer = SerialiseurHistorique;
             // FileMode.Create truncates the existing file, so a failure during serialization can
             // leave a partial file that Charger then reads as empty.
             using (var fs = new FileStream(_cheminFichier, FileMode.Create, FileAccess.Write))
             {
-                serializer.Serialize(fs, toutesLesEntrees);
+                SerialiseurHistorique.Serialize(fs, toutesLesEntrees);
             }
         }
         

@@ -277,10 +277,9 @@ namespace ControleTechniqueSMS.Services
 
             try
             {
-                var serializer = SerialiseurPlanifications;
                 using (FileStream flux = new FileStream(_cheminFichier, FileMode.Open, FileAccess.Read))
                 {
-                    return (List<PlanificationSms>)serializer.Deserialize(flux) ?? new List<PlanificationSms>();
+                    return (List<PlanificationSms>)SerialiseurPlanifications.Deserialize(flux) ?? new List<PlanificationSms>();
                 }
             }
             catch
@@ -303,12 +302,11 @@ namespace ControleTechniqueSMS.Services
                 Directory.CreateDirectory(_dossierApp);
             }
 
-            var serializer = SerialiseurPlanifications;
             // FileMode.Create truncates first; a failure while serializing can leave a partial
             // file, which the next load reads as empty.
             using (FileStream flux = new FileStream(_cheminFichier, FileMode.Create, FileAccess.Write))
             {
-                serializer.Serialize(flux, planifications);
+                SerialiseurPlanifications.Serialize(flux, planifications);
             }
         }
 

@@ -207,8 +207,7 @@ namespace ControleTechniqueSMS.ViewModels
             }
 
             // Only rows with an Id and an unset DatePlanifiee (DateTime.MinValue marks "not yet
-            // scheduled") are sent. Rows imported from Excel in this view get no Id in
-            // AjouterNumero, so this filter depends on whatever assigns one elsewhere.
+            // scheduled") are sent. Every PlanificationSms gets an Id in its constructor.
             List<PlanificationSms> nouvelles = Planifications.Where(p => !string.IsNullOrEmpty(p.Id) && p.DatePlanifiee == DateTime.MinValue).ToList();
             // Set before the worker starts, so refresh, clear and programme are disabled and
             // external change notifications are ignored during the run.
