@@ -95,7 +95,7 @@ namespace ControleTechniqueSMS.Services
                 Directory.CreateDirectory(_dossierApp);
             
             // FileMode.Create truncates the existing file, so a failure during serialization can
-            // leave a partial file that Charger then reads as empty.
+            // leave a partial file that Charger then reads as empty and a change refuses.
             using (var fs = new FileStream(_cheminFichier, FileMode.Create, FileAccess.Write))
             {
                 SerialiseurHistorique.Serialize(fs, toutesLesEntrees);

@@ -303,7 +303,7 @@ namespace ControleTechniqueSMS.Services
             }
 
             // FileMode.Create truncates first; a failure while serializing can leave a partial
-            // file, which the next load reads as empty.
+            // file, which the next load reads as empty and the next change refuses.
             using (FileStream flux = new FileStream(_cheminFichier, FileMode.Create, FileAccess.Write))
             {
                 SerialiseurPlanifications.Serialize(flux, planifications);
